@@ -40,7 +40,7 @@ namespace OAuth.Anaf
                                 $"&client_secret=" + clSc +
                                 $"&redirect_uri=" + HttpUtility.UrlEncode(FixEmpyUri(cBk)) +
                                 $"&token_content_type=jwt"
-                                ))
+                                , System.Text.Encoding.UTF8, "application/x-www-form-urlencoded"))
                                 .GetAwaiter().GetResult())
                             {
                                 string rezStr = rez1.Content.ReadAsStringAsync().GetAwaiter().GetResult();

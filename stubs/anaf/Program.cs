@@ -5,7 +5,6 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using Microsoft.AspNetCore.WebUtilities;
 
 var builder = WebApplication.CreateBuilder(args);
 builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, 443,
@@ -27,7 +26,7 @@ app.MapGet("/anaf-oauth2/v1/authorize", (string client_id, string redirect_uri) 
 
 app.MapPost("/anaf-oauth2/v1/token", async (HttpRequest req) =>
 {
-    var form = QueryHelpers.ParseQuery(await new StreamReader(req.Body).ReadToEndAsync());
+    var form = req.HasFormContentType ? await req.ReadFormAsync() : FormCollection.Empty;
     if (form["grant_type"] != "authorization_code" || !codes.TryRemove(form["code"].ToString(), out var issued)
         || form["client_id"] != issued.Client || form["client_secret"] != clientSecret
         || form["redirect_uri"] != issued.Redirect)
