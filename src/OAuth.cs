@@ -101,8 +101,7 @@ namespace OAuth.Anaf
 
                         using (HttpClient htClient = new HttpClient(hndl))
                         {
-                            HttpResponseMessage rez1 = null;
-                            using (rez1 = htClient.GetAsync("https://logincert.anaf.ro/anaf-oauth2/v1/authorize?" +
+                            using (HttpResponseMessage rez1 = htClient.GetAsync("https://logincert.anaf.ro/anaf-oauth2/v1/authorize?" +
                                     $"response_type=code" +
                                     $"&client_id=" + clId +
                                     $"&redirect_uri=" + HttpUtility.UrlEncode(FixEmpyUri(cBk)) +
@@ -165,7 +164,7 @@ namespace OAuth.Anaf
             // Only valid-now certificates from the current user's personal store are considered.
             X509Store store = new X509Store("MY", StoreLocation.CurrentUser);
             store.Open(OpenFlags.OpenExistingOnly);
-            X509Certificate2Collection fcollection = (X509Certificate2Collection)store.Certificates.Find(X509FindType.FindByTimeValid, DateTime.Now, false);
+            X509Certificate2Collection fcollection = store.Certificates.Find(X509FindType.FindByTimeValid, DateTime.Now, false);
             X509Certificate2Collection scollection = new X509Certificate2Collection();
             string DenCert = "";
             foreach (X509Certificate2 x509 in fcollection)
