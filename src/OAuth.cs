@@ -38,7 +38,7 @@ namespace OAuth.Anaf
                                 $"&code=" + rez[0] +
                                 $"&client_id=" + clId +
                                 $"&client_secret=" + clSc +
-                                $"&redirect_uri=" + HttpUtility.UrlEncode(FixEmpyUri(cBk)) +
+                                $"&redirect_uri=" + HttpUtility.UrlEncode(FixEmptyUri(cBk)) +
                                 $"&token_content_type=jwt"
                                 , System.Text.Encoding.UTF8, "application/x-www-form-urlencoded"))
                                 .GetAwaiter().GetResult())
@@ -104,7 +104,7 @@ namespace OAuth.Anaf
                             using (HttpResponseMessage rez1 = htClient.GetAsync("https://logincert.anaf.ro/anaf-oauth2/v1/authorize?" +
                                     $"response_type=code" +
                                     $"&client_id=" + clId +
-                                    $"&redirect_uri=" + HttpUtility.UrlEncode(FixEmpyUri(cBk)) +
+                                    $"&redirect_uri=" + HttpUtility.UrlEncode(FixEmptyUri(cBk)) +
                                     $"&token_content_type=jwt"
                                              ).GetAwaiter().GetResult())
                             {
@@ -150,7 +150,7 @@ namespace OAuth.Anaf
         {
             return "test";
         }
-        private string FixEmpyUri(string u)
+        private string FixEmptyUri(string u)
         {
             if (!String.IsNullOrEmpty(u))
             {
